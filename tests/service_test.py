@@ -1,0 +1,55 @@
+import json, os, sys, tempfile, time
+from subprocess import DEVNULL, Popen, run
+root = os.getcwd()
+exe = root + "/build/IronWatchService.exe"
+run(["dotnet", "build", "src/windows/ironwatch-service", "-o", "build"], check=True, stdout=DEVNULL)
+os.chdir(tempfile.mkdtemp())
+
+def until(test):
+    end = time.time() + 60
+    while not test() and time.time() < end:
+        time.sleep(0.1)
+    return test()
+
+def read(name):
+    return open(name).read() if os.path.exists(name) else ""
+
+def pids():
+    return [name for name in os.listdir() if name.isdigit()]
+
+def service(child, **extra):
+    global process
+    open("child.py", "w").write("import os, subprocess, sys, time\nopen(str(os.getpid()), 'w')\n" + child)
+    json.dump(dict(python=sys.executable, arguments="child.py a b", working_directory=os.getcwd(), environment={"S": "s", "N": 5}, **extra), open("config", "w"))
+    process = Popen(["mono-service", "--no-daemon", "-l:lock", exe, "IronWatch", os.path.abspath("config")])
+
+def start():
+    service("open('seen', 'w').write(repr([sys.argv, os.getcwd(), os.environ['S'], os.environ['N']]))\ntime.sleep(99)")
+    return until(lambda: read("seen")) == repr([["child.py", "a", "b"], os.getcwd(), "s", "5"])
+
+def child_exits_later():
+    service("time.sleep(3)")
+    return process.wait(60) == 1
+
+def child_exits_at_once():
+    service("")
+    return process.wait(60) == 1
+
+def wrong_arguments():
+    return "Expected fixed service name and configuration file" in run(["mono", exe, "IronWatch"], capture_output=True, text=True, timeout=60).stderr
+
+passed = 0
+for case in (start, child_exits_later, child_exits_at_once, wrong_arguments):
+    try:
+        result = case()
+    except Exception as error:
+        result = print(error)
+    passed += bool(result)
+    print(case.__name__, "passed" if result else "FAILED")
+    process.kill()
+    process.wait()
+    run(["kill", "-9", *pids()], stderr=DEVNULL)
+    for name in os.listdir():
+        os.remove(name)
+print(passed, "passed,", 4 - passed, "failed")
+sys.exit(passed < 4)
