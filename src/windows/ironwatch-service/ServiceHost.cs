@@ -37,7 +37,7 @@ public class IronWatchService : ServiceBase
         if (stopFile != null)
         {
             File.WriteAllText(stopFile, "stop");
-            RequestAdditionalTime(60000);
+            try { RequestAdditionalTime(60000); } catch (NotImplementedException) { }
             if (child.WaitForExit(55000)) return;
         }
         var stop = new ProcessStartInfo("taskkill.exe", "/PID " + child.Id + " /T /F");
