@@ -42,7 +42,7 @@ def child_exits_at_once():
     return process.wait(60) == 1
 
 def wrong_arguments():
-    return "Expected fixed service name and configuration file" in run(["mono", exe, "IronWatch"], capture_output=True, text=True, timeout=60).stderr
+    return b"Expected fixed service name and configuration file" in run(["mono", exe, "IronWatch"], capture_output=True, timeout=60).stderr
 
 def graceful_stop():
     service("while not os.path.exists('stop'): time.sleep(0.1)", stop_file=os.path.abspath("stop"))
@@ -52,8 +52,9 @@ def forced_stop():
     service("open(str(subprocess.Popen(['sleep', '99']).pid), 'w')\ntime.sleep(99)")
     return until(lambda: len(pids()) == 2) and stopped()
 
+cases = (start, child_exits_later, child_exits_at_once, wrong_arguments, graceful_stop, forced_stop)
 passed = 0
-for case in (start, child_exits_later, child_exits_at_once, wrong_arguments, graceful_stop, forced_stop):
+for case in cases:
     try:
         result = case()
     except Exception as error:
@@ -65,5 +66,5 @@ for case in (start, child_exits_later, child_exits_at_once, wrong_arguments, gra
     run(["kill", "-9", *pids()], stderr=DEVNULL)
     for name in os.listdir():
         os.remove(name)
-print(passed, "passed,", 6 - passed, "failed")
-sys.exit(passed < 6)
+print(passed, "passed,", len(cases) - passed, "failed")
+sys.exit(passed < len(cases))
