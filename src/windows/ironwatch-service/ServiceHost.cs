@@ -43,8 +43,7 @@ public class IronWatchService : ServiceBase
         var stop = new ProcessStartInfo("taskkill.exe", "/PID " + child.Id + " /T /F");
         stop.UseShellExecute = false;
         stop.CreateNoWindow = true;
-        Process termination = Process.Start(stop);
-        termination.WaitForExit(15000);
+        Process.Start(stop).WaitForExit(15000);
         child.WaitForExit(5000);
     }
     public static void Main(string[] args)
